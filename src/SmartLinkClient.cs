@@ -324,8 +324,7 @@ namespace WlSmartLinkCS
 
         public short NumberOfRadios()
         {
-            // -1 means no radio list has been received yet; otherwise the count of parsed lists,
-            // which is 0 or 1.
+            // -1 means no radio list has been received yet; otherwise the count of radios listed.
             short count = -1;
             lock( this )
             {
@@ -523,9 +522,14 @@ namespace WlSmartLinkCS
                 List<Dictionary<string, string>> r = ParseEquals(s, "serial");
                 lock( this )
                 {
-                    // A new radio list replaces the old one as a whole rather than merging with
-                    // it.
-                    m_radios = r;
+                    // Each radio list line carries one radio; a line for a serial already listed
+                    // replaces that radio's entry.
+                    if (m_radios == null) m_radios = new List<Dictionary<string, string>>();
+                    foreach (var radio in r)
+                    {
+                        int i = m_radios.FindIndex(d => d["serial"] == radio["serial"]);
+                        if (i < 0) m_radios.Add(radio); else m_radios[i] = radio;
+                    }
                 }
             }
 
