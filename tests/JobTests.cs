@@ -12,6 +12,7 @@ using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
 using System.Threading;
+using System.Threading.Tasks;
 using Duende.IdentityModel.Client;
 using Microsoft.Win32;
 using WlSmartLinkCS;
@@ -140,7 +141,7 @@ namespace Tests {
     }
 
     [Fact]
-    public void Job8_DisposeFreesThePortAndClosesTheLink() {
+    public async Task Job8_DisposeFreesThePortAndClosesTheLink() {
       var http = new Auth0Http("https://provider.test/authorize", 0);
       http.Start();
       int port = new Uri(http.BrowserUrl).Port;
@@ -148,8 +149,8 @@ namespace Tests {
       string provider = Regex.Match(File.ReadAllText(HostRun.Project("src/SignIn.cs")), "https://[^/\"]*/authorize").Value;
       string location;
       using (var client = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false })) {
-        location = client.GetAsync(provider + "?response_type=token&client_id=c&state=s&redirect_uri=t://cb")
-          .Result.Headers.Location.OriginalString;
+        location = (await client.GetAsync(provider + "?response_type=token&client_id=c&state=s&redirect_uri=t://cb"))
+          .Headers.Location.OriginalString;
       }
       var link = new SmartLinkClient();
       Assert.True(link.Connect(new AuthorizeResponse(location).IdentityToken));
