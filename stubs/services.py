@@ -105,6 +105,7 @@ class LinkServer(socketserver.ThreadingTCPServer):
     daemon_threads = True
     allow_reuse_address = True
 
+
 link_context = context("link")
 provider = ThreadingHTTPServer((provider_addr, 443), Provider)
 provider.socket = context("provider").wrap_socket(provider.socket, server_side=True)

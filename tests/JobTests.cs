@@ -121,6 +121,7 @@ namespace Tests {
       string path = Path.GetTempFileName();
       File.Delete(path);
       using (var key = Registry.CurrentUser.CreateSubKey(keyName)) {
+        object before = key.GetValue(valueName);
         try {
           key.SetValue(valueName, path);
           var log = new LogInfo();
@@ -135,7 +136,7 @@ namespace Tests {
           new LogInfo().Write("not written");
           Assert.False(File.Exists(path));
         } finally {
-          key.DeleteValue(valueName, false);
+          if (before == null) key.DeleteValue(valueName, false); else key.SetValue(valueName, before);
         }
       }
     }
