@@ -93,7 +93,8 @@ namespace WlSmartLinkCS {
           }
         }
         // After the break, PortNumber is the port that was bound, and BrowserUrl can return only
-        // once this is set.
+        // once this is set. With every port taken, m_port stays -1 and BrowserUrl falls back.
+        if (PortNumber > PORT_LAST) return;
         m_port = PortNumber;
 
         while (!m_shutDown) {
@@ -105,9 +106,9 @@ namespace WlSmartLinkCS {
             (tcpTask) => {
               if (tcpTask.IsCompleted) {
                 try {
-                  // The connection is never closed here, so the read loop answers several requests
-                  // on one kept-alive connection in turn, until the browser closes it (Read
-                  // returns 0) or shutdown is requested.
+                  // The read loop answers several requests on one kept-alive connection in turn,
+                  // until the browser closes it (Read returns 0) or shutdown is requested; the
+                  // connection is closed after the loop.
                   NetworkStream stream = tcpTask.Result.GetStream();
                   // A Decoder keeps state between calls, so a UTF-8 character split across two
                   // reads is still decoded correctly.
@@ -181,6 +182,7 @@ namespace WlSmartLinkCS {
                   } // while receiving bytes from the tcp socket
                 } catch (Exception) {
                 }
+                if (tcpTask.Status == TaskStatus.RanToCompletion) tcpTask.Result.Close();
               } // if tcp task completed
             }
           ); // continuewith
@@ -332,7 +334,9 @@ namespace WlSmartLinkCS {
       }
       html.Append(finishHtml);
 
-      httpResponse = Encoding.UTF8.GetBytes(String.Format(HttpContentLengthAndEnd, html.Length));
+      // The failure text may hold non-ASCII characters, so the length counts UTF-8 bytes.
+      httpResponse = Encoding.UTF8.GetBytes(
+        String.Format(HttpContentLengthAndEnd, Encoding.UTF8.GetByteCount(html.ToString())));
       stream.Write(httpResponse, 0, httpResponse.Length);
       httpResponse = Encoding.UTF8.GetBytes(html.ToString());
       stream.Write(httpResponse, 0, httpResponse.Length);

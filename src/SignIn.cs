@@ -98,13 +98,15 @@ namespace WlSmartLinkCS {
         httpClient.PostAsync("https://frtest.auth0.com/delegation", content).ContinueWith(
           (Task<HttpResponseMessage> requestTask) => {
             Logger.log.Write("StartRadioReconnect PostAsync ContinueWith");
-            var response = requestTask.Result;
-            if (response.IsSuccessStatusCode) {
+            // A request that failed, for example on a network error, has no response.
+            var response = requestTask.Status == TaskStatus.RanToCompletion ? requestTask.Result : null;
+            if (response != null && response.IsSuccessStatusCode) {
               response.Content.ReadAsStringAsync().ContinueWith((Task<String> readStr) => {
                 Logger.log.Write("StartRadioReconnect ReadAsStringAsync ContinueWith");
                 var obj = Newtonsoft.Json.JsonConvert.DeserializeObject<Dictionary<string, string>>(readStr.Result);
                 string idToken;
                 if (obj.TryGetValue("id_token", out idToken)) {
+                  httpClient.Dispose();
                   m_smartLink = new SmartLinkClient();
                   m_smartLink.Connect(idToken, () => {
                     Logger.log.Write("StartRadioReconnect StartConnectToRadio");

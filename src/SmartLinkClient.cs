@@ -49,6 +49,11 @@ namespace WlSmartLinkCS
         private ManualResetEvent m_pingEvent    = new ManualResetEvent(false);
 
         /// <summary>
+        /// The TLS stream allows one write at a time; the reader, the pinger and callers all write.
+        /// </summary>
+        private readonly object m_writeLock = new object();
+
+        /// <summary>
         /// Null until the first radio list arrives, which lets NumberOfRadios tell "no list yet"
         /// apart from an empty list.
         /// </summary>
@@ -168,8 +173,11 @@ namespace WlSmartLinkCS
 
                 try
                 {
-                    m_sslStream.Write(msg);
-                    m_sslStream.Flush();
+                    lock( m_writeLock )
+                    {
+                        m_sslStream.Write(msg);
+                        m_sslStream.Flush();
+                    }
                 } catch( Exception )
                 {
                     // Any write failure ends this thread quietly; the reader thread's own failure
@@ -194,8 +202,11 @@ namespace WlSmartLinkCS
                 // Registration is the first thing written on the link, before any reply is read.
                 string s = "application register name=WlFlexDriver platform=Windows token=" + idToken + "\r\n";
                 byte[] msg = Encoding.UTF8.GetBytes(s);
-                m_sslStream.Write(msg);
-                m_sslStream.Flush();
+                lock( m_writeLock )
+                {
+                    m_sslStream.Write(msg);
+                    m_sslStream.Flush();
+                }
 
                 // One Decoder is kept across reads, so a multi-byte UTF-8 character split between
                 // two 256-byte reads still decodes correctly.
@@ -206,6 +217,8 @@ namespace WlSmartLinkCS
                 {
                     byte[] bytes = new byte[256];
                     int len = m_sslStream.Read(bytes, 0, bytes.Length);
+                    // Zero bytes means the service closed the connection.
+                    if (len == 0) { ShutDown(); break; }
                     char[] chars = new char[utf8Decoder.GetCharCount(bytes, 0, len)];
                     utf8Decoder.GetChars(bytes, 0, len, chars, 0);
                     foreach (char c in chars)
@@ -368,8 +381,11 @@ namespace WlSmartLinkCS
                 byte[] msg = Encoding.UTF8.GetBytes(s);
                 try
                 {
-                    m_sslStream.Write(msg);
-                    m_sslStream.Flush();
+                    lock( m_writeLock )
+                    {
+                        m_sslStream.Write(msg);
+                        m_sslStream.Flush();
+                    }
                     return true;
                 }
                 catch (Exception)
@@ -469,15 +485,15 @@ namespace WlSmartLinkCS
                     int noUpnpUdpPort = -1;
                     int upnpPort = -1;
                     int upnpUdpPort = -1;
-                    // Parse failures are ignored on purpose; the values left in the port variables
-                    // feed the selection below.
-                    if (!int.TryParse(d["public_tls_port"], out noUpnpPort)) { }
-                    if (!int.TryParse(d["public_udp_port"], out noUpnpUdpPort)) { }
+                    // A port that does not parse, such as an empty value, counts as unset (-1) in the
+                    // selection below.
+                    if (!int.TryParse(d["public_tls_port"], out noUpnpPort)) { noUpnpPort = -1; }
+                    if (!int.TryParse(d["public_udp_port"], out noUpnpUdpPort)) { noUpnpUdpPort = -1; }
                     bool defaultIp = d["upnp_supported"] == "1";
                     if( defaultIp )
                     {
-                        if (!int.TryParse(d["public_upnp_tls_port"], out upnpPort)) { }
-                        if (!int.TryParse(d["public_upnp_udp_port"], out upnpUdpPort)) { }
+                        if (!int.TryParse(d["public_upnp_tls_port"], out upnpPort)) { upnpPort = -1; }
+                        if (!int.TryParse(d["public_upnp_udp_port"], out upnpUdpPort)) { upnpUdpPort = -1; }
                     }
 
                     int targetTcpPort = -1;
@@ -550,10 +566,11 @@ namespace WlSmartLinkCS
                         m_connectedRadios[serial] = r[0][key];
                         c = connectedEvent;
                         rc = m_onRadioConnected;
+                        // Set under the lock, where GetConnectedRadioHandle disposes the event.
+                        if (c != null) c.Set();
                     }
-                    // The event is set and the callback invoked outside the lock, so a callback
-                    // that calls back into this class cannot deadlock with the reader.
-                    if (c != null) c.Set();
+                    // The callback is invoked outside the lock, so a callback that calls back into
+                    // this class cannot deadlock with the reader.
                     if (rc != null) rc.Invoke(serial);
                 }
             }

@@ -6,7 +6,7 @@
   id token.
 - The remote-access link service (a server that brokers the radios), TLS lines: it answers a
   register with a known id token by the application info and one radio list line per radio of the
-  radio file, and a connect for a listed serial by a connect-ready notice with a new handle.
+  radio file (an unknown token closes the link), and a connect for a listed serial by a connect-ready notice with a new handle.
 
 Usage: services.py PROVIDER_ADDR LINK_ADDR LINK_PORT CERT_DIR RADIO_FILE
 CERT_DIR holds provider.pem/.key and link.pem/.key.
@@ -90,7 +90,9 @@ class Link(socketserver.BaseRequestHandler):
         for raw in stream:
             words = raw.decode().split()
             fields = dict(w.split("=", 1) for w in words if "=" in w)
-            if words[:2] == ["application", "register"] and fields.get("token") in id_tokens:
+            if words[:2] == ["application", "register"]:
+                if fields.get("token") not in id_tokens:
+                    return  # an unknown token is refused by closing the link
                 lines = ["application info public_ip=" + self.client_address[0]]
                 lines += ["radio list " + " ".join(radio) for radio in radios]
             elif words[:2] == ["application", "connect"] and any("serial=" + fields.get("serial", "") in r for r in radios):

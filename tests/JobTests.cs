@@ -9,6 +9,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -166,6 +167,13 @@ namespace Tests {
       listener.Start();
       listener.Stop();
       Assert.False(link.StartConnectToRadio("0000-0000-0000-0000"));
+
+      // A link that the service closes, here for an unknown token, shuts itself down.
+      var refused = new SmartLinkClient();
+      Assert.True(refused.Connect("unknown-token"));
+      var shutDown = typeof(SmartLinkClient).GetField("m_shutDown", BindingFlags.NonPublic | BindingFlags.Instance);
+      for (int i = 0; i < 50 && !(bool)shutDown.GetValue(refused); ++i) Thread.Sleep(100);
+      Assert.False(refused.StartConnectToRadio("0000-0000-0000-0000"));
     }
   }
 }
