@@ -77,7 +77,7 @@ namespace WlSmartLinkCS {
             m_serverPipe = null;
           }
           if (pipe != null && ar.IsCompleted) {
-            pipe.EndWaitForConnection(m_beginWait);
+            pipe.EndWaitForConnection(ar);
             using (var reader = new StreamReader(pipe)) {
               // ReadToEnd returns only after the client closes its end.
               string result = reader.ReadToEnd();
