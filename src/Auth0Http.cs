@@ -335,11 +335,10 @@ namespace WlSmartLinkCS {
       html.Append(finishHtml);
 
       // The failure text may hold non-ASCII characters, so the length counts UTF-8 bytes.
-      httpResponse = Encoding.UTF8.GetBytes(
-        String.Format(HttpContentLengthAndEnd, Encoding.UTF8.GetByteCount(html.ToString())));
+      Byte[] body = Encoding.UTF8.GetBytes(html.ToString());
+      httpResponse = Encoding.UTF8.GetBytes(String.Format(HttpContentLengthAndEnd, body.Length));
       stream.Write(httpResponse, 0, httpResponse.Length);
-      httpResponse = Encoding.UTF8.GetBytes(html.ToString());
-      stream.Write(httpResponse, 0, httpResponse.Length);
+      stream.Write(body, 0, body.Length);
     }
     void SendResponseFooter(Stream stream) {
       Byte[] httpResponse = Encoding.UTF8.GetBytes("HTTP/1.1 200 OK\r\n");
