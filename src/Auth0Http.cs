@@ -300,8 +300,7 @@ namespace WlSmartLinkCS {
       stream.Write(httpResponse, 0, httpResponse.Length);
       StringBuilder html = new StringBuilder();
       html.Append(mainDoc);
-      String from_tmp = String.Format(dynamicTemplate, m_auth0Url);
-      html.Append(from_tmp);
+      html.Append(String.Format(dynamicTemplate, m_auth0Url));
       html.Append(finishHtml);
 
       // The body has to be fully built first because its length goes into the header that ends the

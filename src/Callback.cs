@@ -13,12 +13,12 @@ namespace WlSmartLinkCS {
         return ""; // illegal args - no auth token can arrive and nobody to send it to
       }
 
-      var state = args[1];
+      var url = args[1];
 
-      var response = new AuthorizeResponse(state);
+      var response = new AuthorizeResponse(url);
       var name = response.State; //callbackManager key from SignIn class
       var client = new CallbackManagerClient(name);
-      client.RunClient(state);
+      client.RunClient(url);
       return name;
     }
   }

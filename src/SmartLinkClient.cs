@@ -412,7 +412,7 @@ namespace WlSmartLinkCS
             if( c != null )
             {
                 // wait a bit without the lock so we don't lockout the background thread
-                bool again = c.WaitOne(CONNECT_TIME_MSEC);
+                bool signalled = c.WaitOne(CONNECT_TIME_MSEC);
                 lock(this)
                 {
                     // The event is disposed and cleared after one wait, so a second call for the
@@ -421,7 +421,7 @@ namespace WlSmartLinkCS
                     connectedEvent = null;
                 }
 
-                if (!again)
+                if (!signalled)
                 {
                     return null;
                 }
@@ -489,8 +489,8 @@ namespace WlSmartLinkCS
                     // selection below.
                     if (!int.TryParse(d["public_tls_port"], out noUpnpPort)) { noUpnpPort = -1; }
                     if (!int.TryParse(d["public_udp_port"], out noUpnpUdpPort)) { noUpnpUdpPort = -1; }
-                    bool defaultIp = d["upnp_supported"] == "1";
-                    if( defaultIp )
+                    bool upnpSupported = d["upnp_supported"] == "1";
+                    if( upnpSupported )
                     {
                         if (!int.TryParse(d["public_upnp_tls_port"], out upnpPort)) { upnpPort = -1; }
                         if (!int.TryParse(d["public_upnp_udp_port"], out upnpUdpPort)) { upnpUdpPort = -1; }
@@ -506,7 +506,7 @@ namespace WlSmartLinkCS
                         targetTcpPort = noUpnpPort;
                         targetUdpPort = noUpnpUdpPort;
                     }
-                    else if(defaultIp)
+                    else if(upnpSupported)
                     {
                         targetTcpPort = upnpPort;
                         targetUdpPort = upnpUdpPort;
@@ -562,8 +562,7 @@ namespace WlSmartLinkCS
                     string serial = r[0]["serial"];
                     lock( this )
                     {
-                        string key = "handle";
-                        m_connectedRadios[serial] = r[0][key];
+                        m_connectedRadios[serial] = r[0]["handle"];
                         c = connectedEvent;
                         rc = m_onRadioConnected;
                         // Set under the lock, where GetConnectedRadioHandle disposes the event.
