@@ -1,6 +1,7 @@
 /*
- * One test a job (../shared/jobs.md). Jobs 1, 2, 4, 5 and 6 run the host example once as a process
- * under the stand-ins, as a user does; the rest call the library's own classes.
+ * One test for each thing the library offers. Sign-in, the status pages, the radio list, connect and
+ * reconnect run the host example once as a process under the stand-ins, as a user does; the
+ * callback, the log and shutdown call the library's own classes.
  */
 using System;
 using System.Diagnostics;
@@ -59,20 +60,20 @@ namespace Tests {
     }
 
     [Fact]
-    public void Job1_SignInThroughTheBrowser() {
+    public void SignInThroughTheBrowser() {
       Assert.Contains("signed in", m_run.Output);
       Assert.Matches("callback: callback state=[-_A-Za-z0-9]{22}", m_run.Record);
       Assert.Equal(0, m_run.ExitCode);
     }
 
     [Fact]
-    public void Job2_StatusPagesShowCompletionAndRadioHint() {
+    public void StatusPagesShowCompletionAndRadioHint() {
       Assert.Contains("header: Login complete.", m_run.Record);
       Assert.Matches("footer: .*radio selections", m_run.Record);
     }
 
     [Fact]
-    public void Job4_RadioListAndApplicationInfo() {
+    public void RadioListAndApplicationInfo() {
       var radios = File.ReadAllLines(HostRun.Project("stubs/radios.txt")).Where(l => l.Trim() != "")
         .Select(l => l.Split(' ').Select(w => w.Split('=')).ToDictionary(p => p[0], p => p[1])).ToList();
       Assert.Equal(radios.Count.ToString(), Printed("radios"));
@@ -89,12 +90,12 @@ namespace Tests {
     }
 
     [Fact]
-    public void Job5_ConnectToRadioGivesHandle() {
+    public void ConnectToRadioGivesHandle() {
       Assert.Matches("^0x[0-9A-F]{8}$", Printed("handle"));
     }
 
     [Fact]
-    public void Job6_ReconnectWithRefreshTokenGivesNewHandle() {
+    public void ReconnectWithRefreshTokenGivesNewHandle() {
       Assert.Matches("^0x[0-9A-F]{8}$", Printed("new handle"));
       Assert.NotEqual(Printed("handle"), Printed("new handle"));
     }
@@ -102,7 +103,7 @@ namespace Tests {
 
   public class JobTests {
     [Fact]
-    public void Job3_CallbackForwardsUrlToPipeNamedByState() {
+    public void CallbackForwardsUrlToPipeNamedByState() {
       const string url = "test-scheme://callback#id_token=abc&state=pipe-state-1";
       var received = new ManualResetEvent(false);
       using (var server = new CallbackManagerServer("pipe-state-1")) {
@@ -115,7 +116,7 @@ namespace Tests {
     }
 
     [Fact]
-    public void Job7_LogIsWrittenOnlyWhenRegistryNamesAPath() {
+    public void LogIsWrittenOnlyWhenRegistryNamesAPath() {
       string source = File.ReadAllText(HostRun.Project("src/Logger.cs"));
       string keyName = Regex.Match(source, "OpenSubKey\\(@\"([^\"]*)\"").Groups[1].Value;
       string valueName = Regex.Match(source, "GetValue\\(\"([^\"]*)\"").Groups[1].Value;
@@ -143,7 +144,7 @@ namespace Tests {
     }
 
     [Fact]
-    public async Task Job8_DisposeFreesThePortAndClosesTheLink() {
+    public async Task DisposeFreesThePortAndClosesTheLink() {
       var http = new Auth0Http("https://provider.test/authorize", 0);
       http.Start();
       int port = new Uri(http.BrowserUrl).Port;

@@ -1,5 +1,5 @@
 /*
- * The rules and error paths that the jobs rest on.
+ * The rules and error paths that the tests in JobTests.cs rest on.
  */
 using System;
 using System.Net;
