@@ -104,9 +104,9 @@ namespace WlSmartLinkCS {
               response.Content.ReadAsStringAsync().ContinueWith((Task<String> readStr) => {
                 Logger.log.Write("StartRadioReconnect ReadAsStringAsync ContinueWith");
                 var obj = Newtonsoft.Json.JsonConvert.DeserializeObject<Dictionary<string, string>>(readStr.Result);
+                httpClient.Dispose();
                 string idToken;
                 if (obj.TryGetValue("id_token", out idToken)) {
-                  httpClient.Dispose();
                   m_smartLink = new SmartLinkClient();
                   m_smartLink.Connect(idToken, () => {
                     Logger.log.Write("StartRadioReconnect StartConnectToRadio");
@@ -117,7 +117,6 @@ namespace WlSmartLinkCS {
                     });
                   });
                 } else {
-                  httpClient.Dispose();
                   m_refreshInProgress = false;
                 }
               });
